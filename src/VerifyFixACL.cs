@@ -56,7 +56,7 @@ namespace ACLFix
         }
 
         public string DetailedErrorMessage { get; set; }
-        string m_path;
+        string m_path = string.Empty;
         public VerifyFixACL()
         {
             
