@@ -162,7 +162,7 @@ namespace ACLFix
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.UseShellExecute = false;
                     process.StartInfo.RedirectStandardError = true;
-                    process.ErrorDataReceived += (sender, args) => DetailedErrorMessage = args.Data;
+                    process.ErrorDataReceived += (sender, args) => { if (args.Data != null) DetailedErrorMessage = args.Data; };
                     process.Start();
                     // stderr is read asynchronously so that a full stderr pipe cannot block the
                     // child while WaitForExit waits.
