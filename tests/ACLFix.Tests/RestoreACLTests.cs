@@ -29,6 +29,8 @@ namespace ACLFix.Tests
             finally
             {
                 Directory.SetCurrentDirectory(startFolder);
+                if (Directory.Exists(missing))
+                    Directory.Delete(missing);
             }
         }
     }
