@@ -185,9 +185,9 @@ namespace ACLFix
         public ErrorCodes RestoreACL()
         {
             ErrorCodes result = ErrorCodes.ACL_NOT_APPLIED ;
-            // The helper is looked up in the current working directory. If it is missing, nothing
-            // runs and ACL_NOT_APPLIED is returned.
-            string msobjectsecutiyBinary = Directory.GetCurrentDirectory() + @"\" + MS_OBJECT_SECURITY_BINARY;
+            // The helper is looked up in this program's own folder, not the current working
+            // directory. If it is missing, nothing runs and ACL_NOT_APPLIED is returned.
+            string msobjectsecutiyBinary = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MS_OBJECT_SECURITY_BINARY);
             // Arguments look like: FILE C:\ "O:...S:P(...)". Only exit code 0 counts as applied.
             if ((File.Exists(msobjectsecutiyBinary) && StartProcess(FILE_PARAM + SPACE + m_path + SPACE + MS_SDDL,msobjectsecutiyBinary) == 0))
             {

@@ -4,19 +4,19 @@ using Xunit;
 
 namespace ACLFix.Tests
 {
-    // Changes the current folder, where RestoreACL looks for SetObjectSecurity.exe; tests that do
-    // so stay in this one class so xunit doesn't run them in parallel.
+    // Changes the current folder; tests that do so stay in this one class so xunit doesn't run
+    // them in parallel.
     public class RestoreACLTests
     {
         [Fact]
-        public void RestoreACL_RunsTheHelperFromTheCurrentFolder()
+        public void RestoreACL_RunsTheHelperFromTheProgramsFolder()
         {
             string startFolder = Directory.GetCurrentDirectory();
             string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             try
             {
-                // The stand-in from stubs/ is copied beside the test assembly.
-                Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+                // The stand-in from stubs/ is copied beside the test assembly, not into the
+                // current folder.
                 Assert.Equal(VerifyFixACL.ErrorCodes.FIX_APPLIED, new VerifyFixACL(Path.GetTempPath()).RestoreACL());
 
                 VerifyFixACL failed = new VerifyFixACL(missing);
@@ -24,7 +24,7 @@ namespace ACLFix.Tests
                 Assert.Equal("Path does not exist: " + missing, failed.DetailedErrorMessage);
 
                 Directory.SetCurrentDirectory(Directory.CreateDirectory(missing).FullName);
-                Assert.Equal(VerifyFixACL.ErrorCodes.ACL_NOT_APPLIED, new VerifyFixACL(missing).RestoreACL());
+                Assert.Equal(VerifyFixACL.ErrorCodes.FIX_APPLIED, new VerifyFixACL(missing).RestoreACL());
             }
             finally
             {
