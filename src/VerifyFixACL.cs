@@ -40,7 +40,7 @@ namespace ACLFix
         /// FixResult uses its own numbering: 0 applied, 1 not present, 2 present but not fixed.
         /// </summary>
         const int FIX_VALUE_ISSUE_NOT_PRESENT = 1;
-        const int FIX_VALUE_FIX_APPLIED_SUCESSFULLY = 0;
+        const int FIX_VALUE_FIX_APPLIED_SUCCESSFULLY = 0;
         const int FIX_VALUE_ISSUEPRESENT_FIXNOTAPPLIED = 2;
 
 
@@ -85,7 +85,7 @@ namespace ACLFix
             // translation throws out of this method, outside the try.
             SecurityIdentifier item = new SecurityIdentifier("S-1-5-11");
             string authenticatedUserGroup = item.Translate(typeof(NTAccount)).ToString();
-            int countExceptedRules = 0;
+            int countExpectedRules = 0;
             try
             {
                 // Only an empty string reaches PATH_NOT_SET. A null path throws inside the try and
@@ -108,7 +108,7 @@ namespace ACLFix
                                 FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions |
                                 FileSystemRights.Synchronize))
                             {
-                                countExceptedRules += 1;
+                                countExpectedRules += 1;
                             }
 
                             // This matches an inherit-only entry that applies to both subfolders
@@ -119,7 +119,7 @@ namespace ACLFix
                             {
                                 if (fileRule.FileSystemRights.ToString() == MODIFY_SYNCH_FS_RULE)
                                 {
-                                    countExceptedRules += 1;
+                                    countExpectedRules += 1;
                                 }
                             }
                         }
@@ -139,7 +139,7 @@ namespace ACLFix
             }
             // The issue is reported only when exactly two entries match. This check runs after the
             // catch, so it overrides an exception result.
-            if (countExceptedRules == 2)
+            if (countExpectedRules == 2)
             {
                 result = ErrorCodes.ACL_ISSUE_FOUND;
             }
@@ -187,9 +187,9 @@ namespace ACLFix
             ErrorCodes result = ErrorCodes.ACL_NOT_APPLIED ;
             // The helper is looked up in this program's own folder, not the current working
             // directory. If it is missing, nothing runs and ACL_NOT_APPLIED is returned.
-            string msobjectsecutiyBinary = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MS_OBJECT_SECURITY_BINARY);
+            string objectSecurityBinary = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MS_OBJECT_SECURITY_BINARY);
             // Arguments look like: FILE C:\ "O:...S:P(...)". Only exit code 0 counts as applied.
-            if ((File.Exists(msobjectsecutiyBinary) && StartProcess(FILE_PARAM + SPACE + m_path + SPACE + MS_SDDL,msobjectsecutiyBinary) == 0))
+            if ((File.Exists(objectSecurityBinary) && StartProcess(FILE_PARAM + SPACE + m_path + SPACE + MS_SDDL,objectSecurityBinary) == 0))
             {
                 result = ErrorCodes.FIX_APPLIED;
             }
@@ -210,7 +210,7 @@ namespace ACLFix
                 rk.SetValue(DISPLAYNAME_KEY, DISPLAYNAME_VALUE);
                 if (e == ErrorCodes.FIX_APPLIED)
                 {
-                    rk.SetValue(FIX_RESULT, FIX_VALUE_FIX_APPLIED_SUCESSFULLY);
+                    rk.SetValue(FIX_RESULT, FIX_VALUE_FIX_APPLIED_SUCCESSFULLY);
 
                 }
                 else if (e == ErrorCodes.NO_ACL_ISSUE)
