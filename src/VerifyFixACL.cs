@@ -61,7 +61,7 @@ namespace ACLFix
         {
             
             // For example, "C:\Windows\system32" gives "C:\".
-            m_path = System.IO.Path.GetPathRoot(Environment.SystemDirectory);
+            m_path = Path.GetPathRoot(Environment.SystemDirectory);
             DetailedErrorMessage = "No Error";
         }
 
@@ -83,8 +83,7 @@ namespace ACLFix
             // S-1-5-11 is translated to its account name because the rules below are read as
             // NTAccount. This keeps the comparison valid on localized systems. A failed
             // translation throws out of this method, outside the try.
-            SecurityIdentifier item = new SecurityIdentifier("S-1-5-11");
-            string authenticatedUserGroup = item.Translate(typeof(NTAccount)).ToString();
+            string authenticatedUserGroup = new SecurityIdentifier("S-1-5-11").Translate(typeof(NTAccount)).ToString();
             int countExpectedRules = 0;
             try
             {
@@ -189,7 +188,7 @@ namespace ACLFix
             // directory. If it is missing, nothing runs and ACL_NOT_APPLIED is returned.
             string objectSecurityBinary = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MS_OBJECT_SECURITY_BINARY);
             // Arguments look like: FILE C:\ "O:...S:P(...)". Only exit code 0 counts as applied.
-            if ((File.Exists(objectSecurityBinary) && StartProcess(FILE_PARAM + SPACE + m_path + SPACE + MS_SDDL,objectSecurityBinary) == 0))
+            if (File.Exists(objectSecurityBinary) && StartProcess(FILE_PARAM + SPACE + m_path + SPACE + MS_SDDL,objectSecurityBinary) == 0)
             {
                 result = ErrorCodes.FIX_APPLIED;
             }
